@@ -47,11 +47,6 @@ namespace HermesOffline.Tests
             }
         }
 
-        private static string Read(string dir, string name)
-        {
-            return File.ReadAllText(Path.Combine(dir, name)).Trim();
-        }
-
         [Fact]
         public void StartPassesArgumentsIntactAndReturnsTheScriptsCode()
         {
@@ -103,7 +98,7 @@ namespace HermesOffline.Tests
                 "\"$CoreRoot|$($PSBoundParameters.ContainsKey('Verbose'))|$Second\" | Set-Content -LiteralPath record.txt\n");
 
             Assert.Equal(0, Launch(dir, null, "-Verbose", "-x1"));
-            string[] record = Read(dir, "record.txt").Split('|');
+            string[] record = File.ReadAllText(Path.Combine(dir, "record.txt")).Trim().Split('|');
             Assert.Equal(dir, record[0].TrimEnd(Path.DirectorySeparatorChar));
             Assert.Equal(new[] { "True", "-x1" }, record.Skip(1));
         }
