@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -162,9 +163,11 @@ namespace HermesOffline
 
         private static string Quote(string value)
         {
-            // Embedded double quotes are backslash-escaped for Windows argument parsing. For
-            // example, a"b becomes "a\"b".
-            return "\"" + value.Replace("\"", "\\\"") + "\"";
+            // Embedded double quotes are backslash-escaped, and the backslashes before them or
+            // before the closing quote are doubled, for Windows argument parsing. For example,
+            // a"b becomes "a\"b" and C:\dir\ becomes "C:\dir\\".
+            return "\"" + Regex.Replace(value, @"(\\*)(""|\z)",
+                m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         }
 
         private static string PowerShellExe()

@@ -56,8 +56,8 @@ namespace HermesOffline.Tests
                 "Start-Sleep -Milliseconds 900\n" +
                 "@{ stage = 'two'; message = 'Шаг 2' } | ConvertTo-Json | Set-Content -LiteralPath $env:HERMES_LAUNCHER_STATUS\n");
 
-            Assert.Equal(0, Launch(dir, null, "two words", "say \"hi\""));
-            Assert.Equal(new[] { "two words", "say \"hi\"" }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
+            Assert.Equal(0, Launch(dir, null, "two words", @"C:\dir\", "say \"hi\""));
+            Assert.Equal(new[] { "two words", @"C:\dir\", "say \"hi\"" }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
         }
 
         [Fact]
