@@ -207,7 +207,7 @@ namespace HermesOffline
                     // parameters. For example, -Verbose stays bare, while -x1, - and -- are passed
                     // as single-quoted strings.
                     bool isFlag = a.Length > 1 && a[0] == '-' && a.TrimStart('-').Length > 0
-                        && a.Substring(1).TrimStart('-').ToCharArray().All(char.IsLetter);
+                        && a.TrimStart('-').All(char.IsLetter);
                     command += isFlag ? " " + a : " '" + a.Replace("'", "''") + "'";
                 }
                 // -EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode
